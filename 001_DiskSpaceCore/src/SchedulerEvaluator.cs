@@ -1,0 +1,20 @@
+using System;
+
+namespace DiskSpace.Core;
+
+public sealed record MachineState(
+    bool OnBatterySaver,
+    bool FullscreenAppActive,
+    bool ScanInProgress,
+    bool UserPaused,
+    bool SchedulerEnabled,
+    bool VolumeAvailable,
+    bool AutomaticScansAllowed = true);
+
+public sealed record ScanDecision(ScanVerdict Verdict, string ReasonCode, TimeSpan? RetryAfter)
+{
+    /// <summary>
+    /// Only RunNow and RunCatchUp start a scan; every other verdict gives false.
+    /// </summary>
+    public bool ShouldScan => Verdict is ScanVerdict.RunNow or ScanVerdict.RunCatchUp;
+}

@@ -1,0 +1,14 @@
+using DiskSpace.Core;
+
+namespace DiskSpace.Engine;
+
+public sealed record LocalVolume(string RootPath, VolumeIdentity Identity, long FreeBytes);
+
+/// <summary>
+/// Immutable, so each progress update needs a new snapshot instance.
+/// </summary>
+public sealed record ScanProgressSnapshot(
+    long DirectoriesScanned,
+    long FilesSeen,
+    long BytesSeen,
+    string CurrentPath);

@@ -1,0 +1,20 @@
+namespace DiskSpace.Storage;
+
+public sealed record DatabaseOpenResult(
+    HistoryStore? Store,
+    DatabaseOpenOutcome Outcome,
+    string? QuarantinePath,
+    string? Detail);
+
+public sealed record DatabaseStats(
+    long FileBytes,
+    long WalBytes,
+    long Snapshots,
+    long DirRows,
+    long PathRows)
+{
+    /// <summary>
+    /// Sums only the file and WAL bytes, not the row or snapshot counts.
+    /// </summary>
+    public long TotalBytes => FileBytes + WalBytes;
+}
