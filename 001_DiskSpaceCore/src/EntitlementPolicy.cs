@@ -104,7 +104,7 @@ namespace DiskSpace.Core
                 // Any source other than Polar, including None, is reported as store-confirmed
                 // premium; a live false answer is always tagged StoreConfirmedFree, even when
                 // Polar supplied it.
-                return owns ? new EntitlementState(Tier.Premium, source == EntitlementSource.Polar ? EntitlementReason.ConfirmedPremiumPolar : EntitlementReason.ConfirmedPremiumStore, false, null, source)
+                return owns ? new EntitlementState(Tier.Premium, source == EntitlementSource.Polar ? EntitlementReason.PolarConfirmedPremium : EntitlementReason.StoreConfirmedPremium, false, null, source)
                             : EntitlementState.Free(EntitlementReason.StoreConfirmedFree);
             }
             // A cache that fails validation reports CacheTampered rather than Unknown, so this

@@ -29,9 +29,9 @@ public static class PathUtil
     }
 
     /// <summary>
-    /// Only backslashes are counted, so a path using forward slashes reports depth 0.
+    /// Counts the platform's directory separators ('\' on Windows, '/' elsewhere).
     /// </summary>
-    public static int Depth(string normalizedPath) => normalizedPath.Count(c => c == '\\');
+    public static int Depth(string normalizedPath) => normalizedPath.Count(c => c == Path.DirectorySeparatorChar);
 
     /// <summary>
     /// Level-from-root depth. A drive root = 1, its direct subdirectory = 2, etc. Uses the
@@ -45,7 +45,7 @@ public static class PathUtil
         var total = Depth(normalizedPath);
         // "C:\Users" has one separator and gets 1 added, giving 2; "C:\" already ends in its
         // separator and stays at 1.
-        return normalizedPath.EndsWith('\\') ? total : total + 1;
+        return normalizedPath.EndsWith(Path.DirectorySeparatorChar) ? total : total + 1;
     }
 
     /// <summary>

@@ -14,7 +14,7 @@ public sealed record MachineState(
 public sealed record ScanDecision(ScanVerdict Verdict, string ReasonCode, TimeSpan? RetryAfter)
 {
     /// <summary>
-    /// Only RunNow and RunCatchUp start a scan; every other verdict gives false.
+    /// Only Run and RunCatchUp start a scan; every other verdict gives false.
     /// </summary>
-    public bool ShouldScan => Verdict is ScanVerdict.RunNow or ScanVerdict.RunCatchUp;
+    public bool ShouldScan => Verdict is ScanVerdict.Run or ScanVerdict.RunCatchUp;
 }

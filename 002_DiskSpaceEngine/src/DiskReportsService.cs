@@ -2,8 +2,6 @@ using DiskSpace.Core;
 
 namespace DiskSpace.Engine;
 
-public sealed record LocalVolume(string RootPath, VolumeIdentity Identity, long FreeBytes);
-
 /// <summary>
 /// Immutable, so each progress update needs a new snapshot instance.
 /// </summary>

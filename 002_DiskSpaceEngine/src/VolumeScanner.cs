@@ -98,7 +98,7 @@ public sealed class VolumeScanner
                             Interlocked.Increment(ref reparse);
                             continue;
                         }
-                        var childPath = dir.EndsWith('\\') ? dir + name : dir + "\\" + name;
+                        var childPath = Path.Join(dir, name);
                         if (options.ShouldExclude?.Invoke(childPath) == true) continue;
                         accums[childPath] = new DirAccum();
                         // The counter is incremented before the enqueue, so it cannot reach zero
@@ -254,7 +254,7 @@ public sealed class VolumeScanner
         // result Partial.
         var status = aborted
             ? ScanStatus.Aborted
-            : (denied > 0 || partial > 0 ? ScanStatus.Partial : ScanStatus.Completed);
+            : (denied > 0 || partial > 0 ? ScanStatus.Partial : ScanStatus.Complete);
 
         return new ScanResult
         {
@@ -282,7 +282,7 @@ public sealed class VolumeScanner
         // length would overstate their real allocation.
         if ((attr & (FileAttributes.SparseFile | FileAttributes.Compressed)) != 0)
         {
-            var fullPath = dir.EndsWith('\\') ? dir + name : dir + "\\" + name;
+            var fullPath = Path.Join(dir, name);
             return Native.GetCompressedFileSize(fullPath, length);
         }
 

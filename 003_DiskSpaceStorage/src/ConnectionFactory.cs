@@ -1,11 +1,5 @@
 namespace DiskSpace.Storage;
 
-public sealed record DatabaseOpenResult(
-    HistoryStore? Store,
-    DatabaseOpenOutcome Outcome,
-    string? QuarantinePath,
-    string? Detail);
-
 public sealed record DatabaseStats(
     long FileBytes,
     long WalBytes,

@@ -23,9 +23,6 @@ public enum DatabaseOpenOutcome
     RebuiltAfterCorruption,
 }
 
-/// <summary>Sizes and invariant counts for the Settings pane.</summary>
-public sealed record DatabaseStats(long MainBytes, long WalBytes, long Rows, long Samples, long IgnoredPaths);
-
 /// <summary>
 /// The sample store's corruption story (PLAN &sect;10.3): a corrupted database is moved aside
 /// rather than deleted &mdash; it's diagnostic evidence and may be recoverable &mdash; and a fresh

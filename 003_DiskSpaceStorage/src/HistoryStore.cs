@@ -842,9 +842,9 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
 
         // Example: root "C:\" and path "C:\Users\a" give rel "Users\a", interned as "C:\", then
         // "Users", then "a". The path must begin with the root for Substring to be meaningful.
-        var rel = normalizedPath.Substring(rootPath.Length).TrimStart('\\');
+        var rel = normalizedPath.Substring(rootPath.Length).TrimStart(Path.DirectorySeparatorChar);
         long id = InternComponent(null, rootPath, tx);
-        foreach (var part in rel.Split('\\'))
+        foreach (var part in rel.Split(Path.DirectorySeparatorChar))
             id = InternComponent(id, part, tx);
         return id;
     }
@@ -930,7 +930,7 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
         {
             // A separator is added only when one is missing. Example: "C:\" + "Users" gives
             // "C:\Users", not "C:\\Users".
-            if (sb.Length == 0 || sb[^1] != '\\') sb.Append('\\');
+            if (sb.Length == 0 || sb[^1] != Path.DirectorySeparatorChar) sb.Append(Path.DirectorySeparatorChar);
             sb.Append(stack[i].Name);
         }
         return sb.ToString();
