@@ -193,7 +193,6 @@ public class CoreTests
 
         var offline = EntitlementPolicy.Resolve(null, cache, cache.ExpiresUtc.AddSeconds(-1));
         Assert.Equal(new EntitlementState(Tier.Premium, EntitlementReason.CachedPremiumOffline, true, cache.ExpiresUtc, EntitlementSource.Polar), offline);
-        Assert.True(offline.IsPremium);
     }
 
     [Fact]
