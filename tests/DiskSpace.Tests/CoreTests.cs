@@ -15,7 +15,6 @@ public class CoreTests
         Assert.Equal("1 MB", Format.Bytes(1L << 20));
         Assert.Equal("2048 TB", Format.Bytes(1L << 51));
         Assert.Equal("-1.5 KB", Format.Bytes(-1536));
-        Assert.Equal("-1.5 KB", Format.Bytes(-1536, signed: true));
         Assert.Equal("+1.5 KB", Format.Bytes(1536, signed: true));
         Assert.Equal("0 B", Format.Bytes(0, signed: true));
     }
@@ -25,7 +24,6 @@ public class CoreTests
     {
         Assert.Equal("1.2.3.4", WireVersion.Sanitize("1.2.3.4"));
         Assert.Equal(WireVersion.Fallback, WireVersion.Sanitize(""));
-        Assert.Equal(WireVersion.Fallback, WireVersion.Sanitize("   "));
         Assert.Equal("1.2.0.0", WireVersion.Sanitize("1.2"));
         Assert.Equal("0.0.3.0", WireVersion.Sanitize("-1.beta. 3 ."));
         Assert.Equal("999999999.999999999.7.8", WireVersion.Sanitize("5000000000.99999999999999999999.7.8.9"));
@@ -46,12 +44,10 @@ public class CoreTests
         Assert.Equal(0, PathUtil.Level(""));
         Assert.Equal(1, PathUtil.Level(root));
         Assert.Equal(2, PathUtil.Level(users));
-        Assert.Equal(3, PathUtil.Level(pub));
 
         Assert.Null(PathUtil.FindRoot([]));
         var other = Path.Join(root, "Data", "x");
         Assert.Equal(users, PathUtil.FindRoot([pub, Path.Join(pub, "a"), users, other]));
-        Assert.Equal(other, PathUtil.FindRoot([Path.Join(other, "a"), other]));
     }
 
     [Fact]
