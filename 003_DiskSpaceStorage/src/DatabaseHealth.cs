@@ -62,7 +62,7 @@ public static class DatabaseHealth
     /// caller.
     /// </summary>
     private static bool IsCorruption(SqliteException ex) =>
-        ex.SqliteErrorCode is 11 /* SQLITE_CORRUPT */ or 26 /* SQLITE_NOTADB */ or 15 /* SQLITE_PROTOCOL */;
+        ex.SqliteErrorCode is 11 /* SQLITE_CORRUPT */ or 26 /* SQLITE_NOTADB */;
 
     private static DatabaseOpenResult Rebuild(string dbPath, string detail)
     {
@@ -82,7 +82,9 @@ public static class DatabaseHealth
             quarantine = Path.Combine(dir, $"{stem}.corrupt-{stamp}-{n}.db");
         }
 
-        MoveAside(full, quarantine);
+        // The main file itself must move, or the reopen below meets the same damage: a failure
+        // here propagates like any other filesystem error.
+        if (File.Exists(full)) File.Move(full, quarantine);
         // The WAL and SHM sidecars move with the main file; left behind, they would be paired with
         // the fresh database under the same name.
         MoveAside(full + "-wal", quarantine + "-wal");

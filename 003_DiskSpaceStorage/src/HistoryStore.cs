@@ -789,17 +789,24 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
                 // Processing dead snapshots oldest first makes chains fold correctly. Example: for
                 // dead A then dead B then survivor S, A's rows skip paths that B rewrote, because
                 // B's rows still exist in (A, S]. B's rows then move to S when B is processed.
-                Execute(tx, @"
+                // A keyframe in (A, S] writes every directory present and no tombstones, so it
+                // supersedes all of A's rows; the flags are read as they were before this prune.
+                if (!snaps.Any(s => s.Keyframe && s.SnapshotId > dead_ && s.SnapshotId <= n))
+                    Execute(tx, @"
                     UPDATE dir_stat SET snapshot_id = $next
                     WHERE snapshot_id = $dead
                       AND path_id NOT IN (
-                        SELECT path_id FROM dir_stat
-                        WHERE snapshot_id > $dead AND snapshot_id <= $next)",
-                    ("$next", n), ("$dead", dead_));
+                        SELECT ds.path_id FROM dir_stat ds
+                        JOIN snapshot s ON s.snapshot_id = ds.snapshot_id
+                        WHERE s.volume_id = $v AND ds.snapshot_id > $dead AND ds.snapshot_id <= $next)",
+                    ("$next", n), ("$dead", dead_), ("$v", volumeId));
                 Execute(tx, @"
                     UPDATE annotation SET snapshot_id = $next
                     WHERE snapshot_id = $dead;",
                     ("$next", n), ("$dead", dead_));
+                // A dropped keyframe's rows now end at the successor, which takes over its role.
+                if (snaps.Any(s => s.Keyframe && s.SnapshotId == dead_))
+                    Execute(tx, "UPDATE snapshot SET keyframe = 1 WHERE snapshot_id = $s;", ("$s", n));
             }
             else
             {

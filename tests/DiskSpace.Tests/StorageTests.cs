@@ -93,6 +93,8 @@ public class StorageTests
         var s1 = Commit(TimeSpan.FromDays(5), ("", 100), ("a", 50), ("gone", 10));
         var s2 = Commit(TimeSpan.FromHours(60), ("", 120), ("a", 70));
         var s3 = Commit(TimeSpan.FromHours(58), ("", 130), ("a", 70), ("b", 10));
+        // Another volume under the same root path shares the path rows; its snapshot supersedes nothing here.
+        store.CommitSnapshot(store.EnsureVolume(Volume with { Guid = "dev:/same-root" }, Now), Scanned(root, ("", 1)), Now.AddHours(-2));
         var s4 = Commit(TimeSpan.FromHours(1), ("", 130), ("a", 70), ("b", 10));
         var onS1 = store.AddAnnotation(s1, "first", Now);
         var onS3 = store.AddAnnotation(s3, "third", Now);
@@ -106,6 +108,16 @@ public class StorageTests
         var notes = store.ListAnnotations(volumeId).ToDictionary(a => a.Id, a => a.SnapshotId);
         Assert.Equal(s2, notes[onS1]);
         Assert.Equal(s4, notes[onS3]);
+
+        // A folder gone at a keyframe leaves no tombstone: pruning the keyframe and the scans before it keeps it gone.
+        var keyed = store.EnsureVolume(Volume with { Guid = "dev:/keyframes" }, Now);
+        var keyedRoot = tree.Path("keyed");
+        for (var i = 0; i < 25; i++)
+            store.CommitSnapshot(keyed, Scanned(keyedRoot, ("", 100 + i), ("gone", 1 + i)), Now.AddDays(-5).AddMinutes(i));
+        store.CommitSnapshot(keyed, Scanned(keyedRoot, ("", 200)), Now.AddDays(-5).AddMinutes(30));
+        var keyedLast = store.CommitSnapshot(keyed, Scanned(keyedRoot, ("", 200)), Now);
+        Assert.Equal(25, store.Prune(keyed, premium: true, Now));
+        Assert.Equal(Scanned(keyedRoot, ("", 200)).Directories, store.GetTreeAt(keyedLast));
 
         var lone = store.EnsureVolume(Volume with { Guid = "dev:/lone" }, Now);
         store.CommitSnapshot(lone, Scanned(tree.Path("lone"), ("", 1)), Now.AddDays(-100));
