@@ -43,7 +43,7 @@ public static class Narrative {
         // must still be skipped -- only the ancestor's change counts.
         var moverPaths = new HashSet<string>(movers.Select(m => m.Path), StringComparer.OrdinalIgnoreCase);
         // Bucket names are compared exactly here, while path membership above ignores case.
-        var acc = new Dictionary<string, (long delta, string category)>(StringComparer.Ordinal);
+        var acc = new Dictionary<string, (long delta, string ruleId)>(StringComparer.Ordinal);
         foreach (var m in movers) {
             bool ancestorIsMover = false;
             // Walks every ancestor up to the root, not just the parent, until SafeParent returns
@@ -52,13 +52,13 @@ public static class Narrative {
                 if (moverPaths.Contains(ancestor)) { ancestorIsMover = true; break; }
             }
             if (ancestorIsMover) continue;
-            var (bucket, category) = AttributionService.Classify(m.Path);
-            (long delta, string category) current = acc.TryGetValue(bucket, out var e) ? e : (0L, category);
-            acc[bucket] = (current.delta + m.DeltaSize, current.category);
+            var (bucket, ruleId) = AttributionService.Classify(m.Path);
+            (long delta, string ruleId) current = acc.TryGetValue(bucket, out var e) ? e : (0L, ruleId);
+            acc[bucket] = (current.delta + m.DeltaSize, current.ruleId);
         }
         // A bucket can net-zero to 0 (a folder swapped its contents); keep
         // it out of both lists so it can never surface as "grew 0 bytes".
-        return acc.Select(kv => new NarrativeBucket(kv.Key, kv.Value.delta, kv.Value.category))
+        return acc.Select(kv => new NarrativeBucket(kv.Key, kv.Value.delta, kv.Value.ruleId))
             .Where(b => b.DeltaBytes != 0)
             .OrderByDescending(b => Math.Abs(b.DeltaBytes)).ToList();
     }

@@ -157,7 +157,7 @@ public sealed class VolumeScanner
 
         void Worker()
         {
-            var deepScanEligible = options.UseBackgroundPriority && Native.EnterBackgroundMode();
+            var inBackgroundMode = options.UseBackgroundPriority && Native.EnterBackgroundMode();
             var heap = new PriorityQueue<FileRecord, long>();
             workerHeaps.Add(heap);
             try
@@ -188,7 +188,7 @@ public sealed class VolumeScanner
             }
             finally
             {
-                if (deepScanEligible) Native.ExitBackgroundMode();
+                if (inBackgroundMode) Native.ExitBackgroundMode();
             }
         }
 

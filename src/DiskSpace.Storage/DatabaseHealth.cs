@@ -160,8 +160,8 @@ public static class DatabaseHealth
         // The SHM file is not measured; only the main file and WAL are reported.
         var main = SafeLength(dbPath);
         var wal = SafeLength(dbPath + "-wal");
-        var (rows, samples, ignored) = store.CountRows();
-        return new DatabaseStats(main, wal, rows, samples, ignored);
+        var (snapshots, dirRows, pathRows) = store.CountRows();
+        return new DatabaseStats(main, wal, snapshots, dirRows, pathRows);
     }
 
     private static long SafeLength(string path)

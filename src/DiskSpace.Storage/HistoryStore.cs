@@ -751,23 +751,23 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
         var horizonCutoff = nowUtc.AddDays(-RetentionPolicy.HorizonDays(premium)).ToUnixTimeSeconds();
         var keep48h = nowUtc.AddHours(-48).ToUnixTimeSeconds();
         var dead = new List<long>();
-        var intervalKept = new HashSet<string>();
+        var keptDays = new HashSet<string>();
 
         foreach (var s in snaps)
         {
-            var age = s.TakenUtc.ToUnixTimeSeconds();
+            var taken = s.TakenUtc.ToUnixTimeSeconds();
             // Timestamps are compared as Unix seconds, matching the stored form.
-            if (age < horizonCutoff)
+            if (taken < horizonCutoff)
             {
                 dead.Add(s.SnapshotId); // beyond the retention horizon
                 continue;
             }
-            if (age >= keep48h) continue; // last 48h: every scan
+            if (taken >= keep48h) continue; // last 48h: every scan
 
             // Days are grouped by UTC date, so two scans on one local day can land in separate
             // buckets.
             var day = s.TakenUtc.UtcDateTime.ToString("yyyy-MM-dd");
-            if (!intervalKept.Add(day)) dead.Add(s.SnapshotId); // 1/day beyond 48h
+            if (!keptDays.Add(day)) dead.Add(s.SnapshotId); // 1/day beyond 48h
         }
 
         // The newest snapshot is kept even when it is older than the horizon, so a volume never
@@ -777,11 +777,11 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
         var survivorsSorted = snaps.Select(s => s.SnapshotId).Except(dead).OrderBy(x => x).ToList();
 
         using var tx = _conn.BeginTransaction();
-        foreach (var dead_ in dead.OrderBy(x => x))
+        foreach (var deadId in dead.OrderBy(x => x))
         {
             // The next surviving snapshot takes over the rows it does not
             // itself supersede.
-            var next = survivorsSorted.FirstOrDefault(x => x > dead_);
+            var next = survivorsSorted.FirstOrDefault(x => x > deadId);
             long? succ = next != 0 ? next : null;
 
             if (succ is { } n)
@@ -791,7 +791,7 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
                 // B's rows still exist in (A, S]. B's rows then move to S when B is processed.
                 // A keyframe in (A, S] writes every directory present and no tombstones, so it
                 // supersedes all of A's rows; the flags are read as they were before this prune.
-                if (!snaps.Any(s => s.Keyframe && s.SnapshotId > dead_ && s.SnapshotId <= n))
+                if (!snaps.Any(s => s.Keyframe && s.SnapshotId > deadId && s.SnapshotId <= n))
                     Execute(tx, @"
                     UPDATE dir_stat SET snapshot_id = $next
                     WHERE snapshot_id = $dead
@@ -799,26 +799,26 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
                         SELECT ds.path_id FROM dir_stat ds
                         JOIN snapshot s ON s.snapshot_id = ds.snapshot_id
                         WHERE s.volume_id = $v AND ds.snapshot_id > $dead AND ds.snapshot_id <= $next)",
-                    ("$next", n), ("$dead", dead_), ("$v", volumeId));
+                    ("$next", n), ("$dead", deadId), ("$v", volumeId));
                 Execute(tx, @"
                     UPDATE annotation SET snapshot_id = $next
                     WHERE snapshot_id = $dead;",
-                    ("$next", n), ("$dead", dead_));
+                    ("$next", n), ("$dead", deadId));
                 // A dropped keyframe's rows now end at the successor, which takes over its role.
-                if (snaps.Any(s => s.Keyframe && s.SnapshotId == dead_))
+                if (snaps.Any(s => s.Keyframe && s.SnapshotId == deadId))
                     Execute(tx, "UPDATE snapshot SET keyframe = 1 WHERE snapshot_id = $s;", ("$s", n));
             }
             else
             {
                 // No surviving successor to merge into: the annotation has
                 // nothing to point at and is dropped along with the snapshot.
-                Execute(tx, "DELETE FROM annotation WHERE snapshot_id = $s;", ("$s", dead_));
+                Execute(tx, "DELETE FROM annotation WHERE snapshot_id = $s;", ("$s", deadId));
             }
             // Rows moved onto the successor now carry its id, so this deletes only the ones that
             // were superseded.
-            Execute(tx, "DELETE FROM dir_stat WHERE snapshot_id = $s;", ("$s", dead_));
-            Execute(tx, "DELETE FROM top_file WHERE snapshot_id = $s;", ("$s", dead_));
-            Execute(tx, "DELETE FROM snapshot WHERE snapshot_id = $s;", ("$s", dead_));
+            Execute(tx, "DELETE FROM dir_stat WHERE snapshot_id = $s;", ("$s", deadId));
+            Execute(tx, "DELETE FROM top_file WHERE snapshot_id = $s;", ("$s", deadId));
+            Execute(tx, "DELETE FROM snapshot WHERE snapshot_id = $s;", ("$s", deadId));
         }
 
         // Mark the oldest survivor as a keyframe so replay stays bounded.
@@ -887,7 +887,7 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
     }
 
     private bool TryFindComponent(long? parentId, string name,
-        (long? Parent, string Lower) cacheKey, SqliteTransaction tx, out long id)
+        (long? Parent, string NameLower) cacheKey, SqliteTransaction tx, out long id)
     {
         using var find = _conn.CreateCommand();
         find.Transaction = tx;
