@@ -128,7 +128,7 @@ public sealed class VolumeScanner
             }
             catch (UnauthorizedAccessException)
             {
-                RecordDeniedOrPartial(dir, ref batch);
+                RecordDeniedOrPartial(batch);
             }
             catch (DirectoryNotFoundException)
             {
@@ -136,11 +136,11 @@ public sealed class VolumeScanner
             }
             catch (IOException)
             {
-                RecordDeniedOrPartial(dir, ref batch);
+                RecordDeniedOrPartial(batch);
             }
             catch (Exception)
             {
-                RecordDeniedOrPartial(dir, ref batch);
+                RecordDeniedOrPartial(batch);
             }
 
             var seen = Interlocked.Increment(ref dirsScanned);
@@ -148,7 +148,7 @@ public sealed class VolumeScanner
                 progress.Report(new ScanProgressSnapshot(seen, Interlocked.Read(ref filesSeen), Interlocked.Read(ref bytesSeen), dir));
         }
 
-        void RecordDeniedOrPartial(string dir, ref int batch)
+        void RecordDeniedOrPartial(int batch)
         {
             // Entries already read before the failure make this a partial read, not a total denial.
             if (batch > 0) Interlocked.Increment(ref partial);

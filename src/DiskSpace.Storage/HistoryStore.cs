@@ -47,9 +47,9 @@ public sealed class HistoryStore : IDisposable
     public HistoryStore(string dbPath)
     {
         DatabasePath = Path.GetFullPath(dbPath);
-        // SQLite creates the file but not its folder. For a bare file name GetDirectoryName gives
-        // an empty string, so the call creates nothing.
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(dbPath)) ?? ".");
+        // SQLite creates the file but not its folder. For a bare file name that is the current
+        // folder, so the call creates nothing.
+        Directory.CreateDirectory(Path.GetDirectoryName(DatabasePath) ?? ".");
         _conn = new SqliteConnection(new SqliteConnectionStringBuilder
         {
             DataSource = dbPath,
@@ -596,7 +596,6 @@ VALUES ($snap, $path, $size, $alloc, $own, $files, $del);";
             var pDel = cmd.Parameters.Add("$del", SqliteType.Integer);
             pSnap.Value = snapshotId;
 
-            long rows = 0;
             foreach (var (path, stat) in scan.Directories)
             {
                 // A keyframe skips this test and writes every directory, so as-of reads never have
@@ -611,7 +610,6 @@ VALUES ($snap, $path, $size, $alloc, $own, $files, $del);";
                 pFiles.Value = stat.FileCount;
                 pDel.Value = 0;
                 cmd.ExecuteNonQuery();
-                rows++;
             }
 
             // A keyframe writes no tombstones. A path missing from a keyframe has no row in the
@@ -630,7 +628,6 @@ VALUES ($snap, $path, $size, $alloc, $own, $files, $del);";
                     pSize.Value = 0; pAlloc.Value = 0; pOwn.Value = 0; pFiles.Value = 0;
                     pDel.Value = 1;
                     cmd.ExecuteNonQuery();
-                    rows++;
                 }
             }
         }
@@ -782,16 +779,15 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
             // The next surviving snapshot takes over the rows it does not
             // itself supersede.
             var next = survivorsSorted.FirstOrDefault(x => x > deadId);
-            long? succ = next != 0 ? next : null;
 
-            if (succ is { } n)
+            if (next != 0)
             {
                 // Processing dead snapshots oldest first makes chains fold correctly. Example: for
                 // dead A then dead B then survivor S, A's rows skip paths that B rewrote, because
                 // B's rows still exist in (A, S]. B's rows then move to S when B is processed.
                 // A keyframe in (A, S] writes every directory present and no tombstones, so it
                 // supersedes all of A's rows; the flags are read as they were before this prune.
-                if (!snaps.Any(s => s.Keyframe && s.SnapshotId > deadId && s.SnapshotId <= n))
+                if (!snaps.Any(s => s.Keyframe && s.SnapshotId > deadId && s.SnapshotId <= next))
                     Execute(tx, @"
                     UPDATE dir_stat SET snapshot_id = $next
                     WHERE snapshot_id = $dead
@@ -799,14 +795,14 @@ FROM snapshot WHERE volume_id = $v ORDER BY snapshot_id;";
                         SELECT ds.path_id FROM dir_stat ds
                         JOIN snapshot s ON s.snapshot_id = ds.snapshot_id
                         WHERE s.volume_id = $v AND ds.snapshot_id > $dead AND ds.snapshot_id <= $next)",
-                    ("$next", n), ("$dead", deadId), ("$v", volumeId));
+                    ("$next", next), ("$dead", deadId), ("$v", volumeId));
                 Execute(tx, @"
                     UPDATE annotation SET snapshot_id = $next
                     WHERE snapshot_id = $dead;",
-                    ("$next", n), ("$dead", deadId));
+                    ("$next", next), ("$dead", deadId));
                 // A dropped keyframe's rows now end at the successor, which takes over its role.
                 if (snaps.Any(s => s.Keyframe && s.SnapshotId == deadId))
-                    Execute(tx, "UPDATE snapshot SET keyframe = 1 WHERE snapshot_id = $s;", ("$s", n));
+                    Execute(tx, "UPDATE snapshot SET keyframe = 1 WHERE snapshot_id = $s;", ("$s", next));
             }
             else
             {
