@@ -24,14 +24,14 @@ public enum DatabaseOpenOutcome
 }
 
 /// <summary>
-/// The sample store's corruption story (PLAN &sect;10.3): a corrupted database is moved aside
+/// The history store's corruption handling: a corrupted database is moved aside
 /// rather than deleted &mdash; it's diagnostic evidence and may be recoverable &mdash; and a fresh
 /// one started. <see cref="HistoryStore"/> detects corruption on every entry point
 /// (<see cref="InvalidDataException"/>).
 /// </summary>
 public static class DatabaseHealth
 {
-    /// <summary>Bounded retention for quarantined copies (PLAN &sect;17.3).</summary>
+    /// <summary>Bounded retention for quarantined copies.</summary>
     public const int MaxQuarantineFiles = 3;
 
     /// <summary>
@@ -62,7 +62,7 @@ public static class DatabaseHealth
     /// caller.
     /// </summary>
     private static bool IsCorruption(SqliteException ex) =>
-        ex.SqliteErrorCode is 11 /* SQLITE_CORRUPT */ or 26 /* SQLITE_NOTADB */;
+        ex.SqliteErrorCode is SQLitePCL.raw.SQLITE_CORRUPT or SQLitePCL.raw.SQLITE_NOTADB;
 
     private static DatabaseOpenResult Rebuild(string dbPath, string detail)
     {
@@ -117,7 +117,7 @@ public static class DatabaseHealth
     }
 
     // Quarantined copies accumulate across crashes; without a bound the diagnostic directory
-    // grows without end (PLAN §17.3). Latest few only.
+    // grows without end. Latest few only.
     private static void PruneQuarantine(string dir, string stem)
     {
         // Pruning is best effort; a failure here must never turn a successful rebuild into a
@@ -152,7 +152,7 @@ public static class DatabaseHealth
     }
 
     /// <summary>
-    /// Current size and invariant counts for the Settings pane (PLAN &sect;17.3). Tolerant: files
+    /// Current size and invariant counts for the Settings pane. Tolerant: files
     /// that are momentarily absent count as zero bytes rather than throwing.
     /// </summary>
     public static DatabaseStats Measure(HistoryStore store, string dbPath)
